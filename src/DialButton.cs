@@ -362,6 +362,8 @@ namespace DialButton
         #region 固有変数宣言
         private int RemnantDelta;
         private System.Diagnostics.Stopwatch RollSeparateStopwatch;
+        private System.Drawing.Font NormalFont;
+        private System.Drawing.Font HoverFont;
         #endregion
 
     #region コンストラクタ
@@ -441,9 +443,11 @@ namespace DialButton
             // while it is hovered.
             Select();
 
-            // Bold is OR-ed in here, and MouseLeave removes it with XOR. That relies on the two
-            // events always arriving in pairs. A lone leave would toggle bold on instead.
-            Font = new System.Drawing.Font(Font, Font.Style | System.Drawing.FontStyle.Bold);
+            // A bold copy is shown while hovered. MouseLeave puts the font from before back and
+            // disposes the copy.
+            NormalFont = Font;
+            HoverFont = new System.Drawing.Font(Font, Font.Style | System.Drawing.FontStyle.Bold);
+            Font = HoverFont;
         }
 
         private void DialButton_MouseLeave(object sender, System.EventArgs e)
@@ -457,7 +461,11 @@ namespace DialButton
             // elapsed time, to accept the first event.
             RollSeparateStopwatch.Stop();
             ForeColor = StaticColor;
-            Font = new System.Drawing.Font(Font, Font.Style ^ System.Drawing.FontStyle.Bold);
+            if (Font == HoverFont)
+            {
+                Font = NormalFont;
+                HoverFont.Dispose();
+            }
             MouseOutEventHandler MouseOutEventHandler = MouseOutEvent;
             if ((MouseOutEventHandler != null))
             {
