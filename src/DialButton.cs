@@ -504,7 +504,7 @@ namespace DialButton
                         // Slip mode turns each accepted wheel event into exactly one notch,
                         // whatever its real Delta. So a fast spin that arrives as several events
                         // within RollSeparateTime still adds a single step.
-                        InputNotch((int)(System.Windows.Forms.SystemInformation.MouseWheelScrollDelta * Math.Sign(e.Delta)));
+                        InputNotch(System.Windows.Forms.SystemInformation.MouseWheelScrollDelta * Math.Sign(e.Delta));
                         Flags[BitMaskFirstStep] = false;
                     }
                     // The stopwatch restarts on every wheel event, accepted or not. Continuous
@@ -545,7 +545,7 @@ namespace DialButton
                         Delta = System.Windows.Forms.SystemInformation.MouseWheelScrollDelta;
                     break;
                 case System.Windows.Forms.Keys.PageDown: // D flick
-                        Delta = 0 - System.Windows.Forms.SystemInformation.MouseWheelScrollDelta;
+                        Delta = -System.Windows.Forms.SystemInformation.MouseWheelScrollDelta;
                     break;
             }
             if (Delta != 0)
@@ -571,7 +571,7 @@ namespace DialButton
             }
 
             // 残り変化量に、今回の変化量を加える
-            var NotchCount = (int)System.Math.Truncate((double)(RemnantDelta += Delta) / System.Windows.Forms.SystemInformation.MouseWheelScrollDelta);
+            var NotchCount = (RemnantDelta += Delta) / System.Windows.Forms.SystemInformation.MouseWheelScrollDelta;
             
             // 文字を入力
             StepPattern += Strings.StrDup(Math.Abs(NotchCount), (Math.Sign(NotchCount) < 0 ? RollDown : RollUp));
