@@ -195,13 +195,13 @@ namespace DialButton
                 if (value.Length > StepMaxLength)
                 {
                     _StepPattern = Strings.Left(value, StepMaxLength);
-                    StepPatternOverflowEventHandler StepPatternOverflowEventHandler = StepPatternOverflowEvent;
-                    if ((StepPatternOverflowEventHandler != null))
+                    StepPatternOverflowEventHandler handler = StepPatternOverflowEvent;
+                    if ((handler != null))
                     {
                         // The overflow event is raised before the changed event. The changed
                         // handler then runs last and can overwrite the CautionColor set by the
                         // overflow handler, unless the text was already full and nothing changed.
-                        StepPatternOverflowEventHandler(this, new EventArgs());
+                        handler(this, new EventArgs());
                     }
                 }
                 else
@@ -211,10 +211,10 @@ namespace DialButton
 
                 if (_StepPattern != stepPatternTemp)
                 {
-                    StepPatternChangedEventHandler StepPatternChangedEventHandler = StepPatternChangedEvent;
-                    if ((StepPatternChangedEventHandler != null))
+                    StepPatternChangedEventHandler handler = StepPatternChangedEvent;
+                    if ((handler != null))
                     {
-                        StepPatternChangedEventHandler(this, new EventArgs());
+                        handler(this, new EventArgs());
                     }
                 }
             }
@@ -425,10 +425,10 @@ namespace DialButton
         #region イベント実装
         private void DialButton_MouseEnter(object sender, System.EventArgs e)
         {
-            MouseInEventHandler MouseInEventHandler = MouseInEvent;
-            if ((MouseInEventHandler != null))
+            MouseInEventHandler handler = MouseInEvent;
+            if ((handler != null))
             {
-                MouseInEventHandler(this, new EventArgs());
+                handler(this, new EventArgs());
             }
 
             // FirstStep is set on each entry, so the first slip-mode wheel event after the cursor
@@ -466,10 +466,10 @@ namespace DialButton
                 Font = NormalFont;
                 HoverFont.Dispose();
             }
-            MouseOutEventHandler MouseOutEventHandler = MouseOutEvent;
-            if ((MouseOutEventHandler != null))
+            MouseOutEventHandler handler = MouseOutEvent;
+            if ((handler != null))
             {
-                MouseOutEventHandler(this, new EventArgs());
+                handler(this, new EventArgs());
             }
         }
 
