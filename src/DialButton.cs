@@ -196,7 +196,7 @@ namespace DialButton
                 {
                     _StepPattern = Strings.Left(value, StepMaxLength);
                     StepPatternOverflowEventHandler handler = StepPatternOverflowEvent;
-                    if ((handler != null))
+                    if (handler != null)
                     {
                         // The overflow event is raised before the changed event. The changed
                         // handler then runs last and can overwrite the CautionColor set by the
@@ -212,7 +212,7 @@ namespace DialButton
                 if (_StepPattern != stepPatternTemp)
                 {
                     StepPatternChangedEventHandler handler = StepPatternChangedEvent;
-                    if ((handler != null))
+                    if (handler != null)
                     {
                         handler(this, new EventArgs());
                     }
@@ -426,7 +426,7 @@ namespace DialButton
         private void DialButton_MouseEnter(object sender, System.EventArgs e)
         {
             MouseInEventHandler handler = MouseInEvent;
-            if ((handler != null))
+            if (handler != null)
             {
                 handler(this, new EventArgs());
             }
@@ -467,7 +467,7 @@ namespace DialButton
                 HoverFont.Dispose();
             }
             MouseOutEventHandler handler = MouseOutEvent;
-            if ((handler != null))
+            if (handler != null)
             {
                 handler(this, new EventArgs());
             }
@@ -588,12 +588,12 @@ namespace DialButton
                 ForeColor = StaticColor;
             }
             // 満杯
-            else if ((StepPattern.Length == StepMaxLength))
+            else if (StepPattern.Length == StepMaxLength)
             {
                 ForeColor = AttentionColor;
             }
             // 入力中
-            else if ((Flags[BitMaskHovering]))
+            else if (Flags[BitMaskHovering])
             {
                 // Each change while hovering alternates between StepColor1 and StepColor2, so
                 // repeated steps flash visibly even when the caption stays the same.
@@ -624,13 +624,13 @@ namespace DialButton
             }
 
             // 満杯
-            else if ((StepPattern.Length == StepMaxLength))
+            else if (StepPattern.Length == StepMaxLength)
             {
                 Text = "満杯";
             }
 
             // 入力中
-            else if ((Flags[BitMaskHovering]))
+            else if (Flags[BitMaskHovering])
             {
                 Text = "取り消す";
             }
