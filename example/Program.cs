@@ -23,9 +23,8 @@ namespace DialButton.Example
             slip.Size = new System.Drawing.Size(360, 50);
             slip.SlipWheel = true;
 
-            foreach (var button in new[] { plain, slip })
+            foreach (var dial in new[] { plain, slip })
             {
-                var dial = button;
                 dial.StepPatternChanged += (sender, e) => Console.WriteLine(dial.Name + ": " + dial.StepPattern);
                 dial.StepPatternOverflow += (sender, e) => Console.WriteLine(dial.Name + ": overflow");
                 dial.MouseIn += (sender, e) => Console.WriteLine(dial.Name + ": in");
